@@ -1,0 +1,22 @@
+using System.ServiceProcess;
+using Vallaria.LlmProxy.Agent.Cli;
+using Vallaria.LlmProxy.Agent.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Vallaria.LlmProxy.Agent;
+
+/// <summary>
+/// Allows tests to substitute (e.g. a fake upstream) the backend handler that would
+/// normally be an outbound-HTTPS <see cref="System.Net.Http.SocketsHttpHandler"/>.
+/// </summary>
+public sealed record BackendHandlerFactory(Func<System.Net.Http.HttpMessageHandler> Create);
+
+/// <summary>
+/// Entry point: hands the command line and the console streams to the CLI.
+/// </summary>
+public static class Program
+{
+    public static Task<int> Main(string[] args) => AgentCli.RunAsync(args, Console.In, Console.Out, Console.Error);
+}

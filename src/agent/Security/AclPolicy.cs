@@ -1,0 +1,10 @@
+using System.Security.AccessControl;
+using System.Security.Principal;
+
+namespace Vallaria.LlmProxy.Agent.Security;
+
+public sealed record AclEntry(
+    string Sid,
+    bool Allow,
+    AclRights Rights,
+    bool InheritOnly = false);

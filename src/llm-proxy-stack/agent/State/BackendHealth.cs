@@ -1,0 +1,8 @@
+namespace Vallaria.LlmProxy.Agent.State;
+
+public enum BackendHealth
+{
+    Starting,
+    Up,
+    Down,
+}

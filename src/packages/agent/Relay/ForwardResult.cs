@@ -1,0 +1,10 @@
+namespace Vallaria.LlmProxy.Agent.Relay;
+
+/// <summary>
+/// Ergebnis einer Weiterleitung an den Anbieter: Ausgabe-Tokens und Dauer (Root-Plan §7.1 c).
+/// </summary>
+/// <param name="CompletionTokens">
+/// Tokenzahl der Anbieter-Antwort; null, wo die Anbieter-Antwort keine verwertbaren
+/// Nutzungsdaten enthält.
+/// </param>
+public sealed record ForwardResult(int? CompletionTokens, TimeSpan Duration);
