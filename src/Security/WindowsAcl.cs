@@ -97,7 +97,7 @@ public static class WindowsAcl
     }
 
     /// <summary>Was am tatsächlichen ACL normwidrige Rechte hinterlässt (Anhang C).</summary>
-    public static IReadOnlyList<string> CheckDataDirectory(Configuration.AgentPaths paths)
+    public static IReadOnlyList<string> CheckDataDirectory(AgentPaths paths)
     {
         var currentUser = CurrentUserSid();
         var findings = new List<string>();

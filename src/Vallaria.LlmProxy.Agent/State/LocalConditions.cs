@@ -11,4 +11,5 @@ public sealed record LocalConditions(
     DateTimeOffset? SwitchDeadline = null)
 {
     public bool Switching => SwitchDeadline is not null;
+    public bool ShuttingDown => ShutdownDeadline is not null;
 }

@@ -73,7 +73,7 @@ public sealed class AgentConfig
     ///     Laufzeit erledigt: registriert er sich selbst, ist agent.json bis zum ersten
     ///     Start unbeschrieben.
     /// </param>
-    public IReadOnlyList<string> Validate(bool forRun, bool requireEnrollment = true)
+    public IReadOnlyList<string> Validate(bool forRun = true, bool requireEnrollment = true)
     {
         var errors = new List<string>();
         if (string.IsNullOrWhiteSpace(Server) || !Uri.TryCreate(Server, UriKind.Absolute, out var uri) ||

@@ -50,7 +50,7 @@ public sealed class AgentWorker(
             catch (Exception e) when (!stoppingToken.IsCancellationRequested)
             {
                 logger.LogError(e, "Unerwarteter Fehler in der Verbindung");
-                result = new ConnectionResult(Fatal: false, Reason: "error: " + e.GetType().Name, ConnectedFor: TimeSpan.Zero);
+                result = new ConnectionResult(Welcomed: false, Reason: "error: " + e.GetType().Name, ConnectedFor: TimeSpan.Zero);
             }
 
             if (stoppingToken.IsCancellationRequested)

@@ -72,4 +72,4 @@ public sealed record SwitchDecision(string Target, string Reason);
 /// Motivo per cui un cambio c'è ma non si fa ancora, ad esempio quando il client chiama
 /// un profilo indisponibile o un caricamento va lento.
 /// </summary>
-public sealed record SwitchBlocker(string? Target, string Reason, TimeSpan? Remaining);
+public sealed record SwitchBlocker(string? Target, string Reason, TimeSpan? Remaining = null);

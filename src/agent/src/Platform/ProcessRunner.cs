@@ -23,7 +23,7 @@ public interface IChildProcess : IDisposable
     {
     }
 
-    Task<int> WaitForExitAsync(CancellationToken ct);
+    Task<int> WaitForExitAsync(CancellationToken ct = default);
 
     void Kill();
 

@@ -59,12 +59,12 @@ public sealed class RequestExecutor
         else if (string.IsNullOrWhiteSpace(request.Alias))
         {
             _logger.LogWarning("Auftrag {RequestId} ohne Alias abgelehnt", request.RequestId);
-            await _send(new ErrorMessage(request.RequestId, 400, "Request without alias", retryable: false));
+            await _send(new ErrorMessage(request.RequestId, 400, "Request without alias", Retryable: false));
         }
         else if (request.Body.ValueKind != JsonValueKind.Object)
         {
             _logger.LogWarning("Auftrag {RequestId} ohne gültigen Body abgelehnt", request.RequestId);
-            await _send(new ErrorMessage(request.RequestId, 400, "Request body must be a JSON object", retryable: false));
+            await _send(new ErrorMessage(request.RequestId, 400, "Request body must be a JSON object", Retryable: false));
         }
         else
         {

@@ -5,4 +5,5 @@ public enum BackendHealth
     Starting,
     Up,
     Down,
+    Restarting,
 }

@@ -69,7 +69,7 @@ public static class AgentStateEvaluator
             reported = AgentReportedState.Stopped;
             pauseReason = "backend-down";
         }
-        else if (local.Backend == BackendHealth.Starting)
+        else if (local.Backend is BackendHealth.Starting or BackendHealth.Restarting)
         {
             reported = AgentReportedState.Starting;
         }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
+using Vallaria.LlmProxy.Agent.Args;
 using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.Connection;
 using Vallaria.LlmProxy.Agent.Hardware;
@@ -70,7 +71,7 @@ public static partial class AgentCli
               --skip-files: nicht prüfen, ob Programm/Modell schon existieren (Probelauf des Installers).
           version
 
-        Datenverzeichnis: Windows %ProgramData%\Consiliari\LlmProxyAgent, Linux /var/lib/llmproxy-agent
+        Datenverzeichnis: Windows %ProgramData%\Vallaria\LlmProxyAgent, Linux /var/lib/llmproxy-agent
         Doku: docs/agent.md
         """;
 
@@ -496,7 +497,7 @@ public static partial class AgentCli
                 await error.WriteLineAsync($"Warnung: {AgentConfigFile.DuplicatePropertyMessage(duplicateProperty)}");
             }
         }
-        problems.AddRange(config.Validate(verifyEnrollment: !skipEnrollment));
+        problems.AddRange(config.Validate(requireEnrollment: !skipEnrollment));
         if (!skipFiles)
         {
             foreach (var profile in config.EffectiveProfiles())
