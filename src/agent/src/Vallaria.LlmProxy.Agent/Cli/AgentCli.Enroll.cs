@@ -7,6 +7,7 @@ using System.Text.Json;
 using Vallaria.LlmProxy.Agent.Args;
 using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.Connection;
+using Vallaria.LlmProxy.Agent.Relay;
 using Vallaria.LlmProxy.Agent.Security;
 using Vallaria.LlmProxy.Contracts;
 using Vallaria.LlmProxy.Contracts.Messages;
@@ -170,16 +171,8 @@ public static partial class AgentCli
 
         config.AgentId = agentId;
         config.Name = name;
-        try
-        {
-            KeyStore.Save(paths.KeyFile, key, protection);
-            AgentConfigFile.Save(paths.ConfigFile, config);
-        }
-        catch (Exception exception) when (exception is UnauthorizedAccessException or IOException)
-        {
-            await error.WriteLineAsync($"Registriert als {agentId}, aber die Dateien sind nicht schreibbar: {exception.Message}. Neues Token besorgen und mit --force wiederholen.");
-            return Error;
-        }
+        KeyStore.Save(paths.KeyFile, key, protection);
+        AgentConfigFile.Save(paths.ConfigFile, config);
 
         await output.WriteLineAsync($"Registriert: agentId {agentId}, Name {name}");
         await output.WriteLineAsync($"Schlüssel: {paths.KeyFile}");
@@ -191,37 +184,21 @@ public static partial class AgentCli
         return Ok;
     }
 
-    /// <summary>Die Fehlermeldung aus der Antwort des Servers: {"error": "..."}, {"error": {"message": "..."}} oder der Text selbst, gekürzt.</summary>
+    /// <summary>Die Fehlermeldung aus der Antwort des Servers: {"error": ...} wie beim Backend, sonst der Text selbst.</summary>
     private static string ServerMessage(string body)
     {
-        const int MaxLength = 300;
-        var message = body.Trim();
         try
         {
             using var document = JsonDocument.Parse(body);
-            if (document.RootElement.ValueKind == JsonValueKind.Object
-                && document.RootElement.TryGetProperty("error", out var errorElement))
+            if (StreamChunk.ErrorMessage(document.RootElement) is { } message)
             {
-                if (errorElement.ValueKind == JsonValueKind.String)
-                {
-                    message = errorElement.GetString()!;
-                }
-                else if (errorElement.ValueKind == JsonValueKind.Object
-                         && errorElement.TryGetProperty("message", out var messageElement)
-                         && messageElement.ValueKind == JsonValueKind.String)
-                {
-                    message = messageElement.GetString()!;
-                }
+                return message;
             }
         }
         catch (JsonException)
         {
             // Kein JSON: der Text selbst.
         }
-        if (message.Length == 0)
-        {
-            return "(keine Meldung)";
-        }
-        return message.Length > MaxLength ? message[..MaxLength] + "…" : message;
+        return body.Length > 300 ? body[..300] : body;
     }
 }

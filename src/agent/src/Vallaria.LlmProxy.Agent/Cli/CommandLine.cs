@@ -1,8 +1,8 @@
 namespace Vallaria.LlmProxy.Agent.Args;
 
 /// <summary>
-/// Parsed command line: the command (first word) and its options <c>--name value</c>
-/// (or <c>--name=value</c>); flags take no value.
+/// Parsed command line: the command (first word) and its options <c>--name value</c>;
+/// flags take no value.
 /// </summary>
 public sealed class CommandLine
 {
@@ -33,15 +33,7 @@ public sealed class CommandLine
                 throw new ArgumentException($"Unerwartetes Argument '{arg}'.");
             var name = arg[2..];
             string? value = null;
-            var equals = name.IndexOf('=');
-            if (equals >= 0)
-            {
-                value = name[(equals + 1)..];
-                name = name[..equals];
-                if (flags.Contains(name))
-                    throw new ArgumentException($"Option --{name} nimmt keinen Wert.");
-            }
-            else if (!flags.Contains(name))
+            if (!flags.Contains(name))
             {
                 if (i + 1 >= args.Length || args[i + 1].StartsWith("--", StringComparison.Ordinal))
                     throw new ArgumentException($"Option --{name} braucht einen Wert.");
