@@ -66,7 +66,7 @@ public sealed class LlamaServerBackend : ChildProcessBackend
     /// Zugriffsschlüssel.
     /// </summary>
     public IReadOnlyDictionary<string, string> BuildEnvironment() =>
-        new Dictionary<string, string>(StringComparer.Ordinal) { [ApiKeyEnvironmentVariable] = ApiKey };
+        new Dictionary<string, string>(_backend.Environment, StringComparer.Ordinal) { [ApiKeyEnvironmentVariable] = ApiKey };
 
     /// <inheritdoc />
     protected override StartSpec CreateStart()
