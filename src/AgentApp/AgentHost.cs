@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Systemd;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.EventLog;
 
 namespace Vallaria.LlmProxy.Agent;
 
@@ -51,7 +52,7 @@ public static class AgentHost
         }
         if (config.Logging.EventLog && OperatingSystem.IsWindows())
         {
-            builder.Logging.AddEventLog(settings => settings.SourceName = "llmproxy-agent");
+            builder.Logging.AddEventLog(new EventLogSettings { SourceName = "llmproxy-agent" });
         }
 
         var services = builder.Services;

@@ -44,11 +44,11 @@ app.MapPost("/agent/v1/enroll", async (HttpContext context) =>
     try { request = await JsonSerializer.DeserializeAsync<EnrollRequest>(context.Request.Body, LlmProxyJson.Options); }
     catch (JsonException) { request = null; }
     if (request is null || string.IsNullOrEmpty(request.Token) || string.IsNullOrEmpty(request.PublicKey))
-        return Results.Json(new { error = "invalid enroll request" }, statusCode: 400);
+        return Error(400, "invalid enroll request");
     lock (tokens)
     {
         if (!tokens.Remove(request.Token))
-            return Results.Json(new { error = "unknown or already used token" }, statusCode: 401);
+            return Error(401, "unknown or already used token");
     }
     var agentId = Guid.NewGuid();
     publicKeys[agentId] = request.PublicKey;

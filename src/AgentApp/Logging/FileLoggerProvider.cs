@@ -33,7 +33,7 @@ public sealed class FileLoggerProvider(string directory, LogLevel minLevel) : IL
     private void Write(LogLevel level, string category, string message, Exception? exception)
     {
         var now = DateTimeOffset.Now;
-        var line = $"{now.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture)} [{LevelName(level)}] {category}: {message}";
+        var line = $"{now.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture)} [{level}] {category}: {message}";
         if (exception != null)
             line += Environment.NewLine + exception;
         lock (_gate)
@@ -63,16 +63,6 @@ public sealed class FileLoggerProvider(string directory, LogLevel minLevel) : IL
             }
         }
     }
-
-    private static string LevelName(LogLevel level) => level switch
-    {
-        LogLevel.Trace => "TRACE",
-        LogLevel.Debug => "DEBUG",
-        LogLevel.Information => "INFO",
-        LogLevel.Warning => "WARN",
-        LogLevel.Error => "ERROR",
-        _ => "CRITICAL",
-    };
 
     private sealed class FileLogger(FileLoggerProvider provider, string category) : ILogger
     {
