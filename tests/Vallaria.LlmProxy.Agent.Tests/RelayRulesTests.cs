@@ -96,6 +96,21 @@ public sealed class RelayRulesTests
 
         var invalid = Answering(HttpStatusCode.OK, "not json");
         Assert.Equal([new ErrorMessage("i", 502, "Backend returned invalid JSON", Retryable: false)], await Forward(invalid, Request("i", "{}")));
+
+        var dropped = Forwarder((_, _) => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            { Content = new StreamContent(new DroppingStream($"data: {Hi}\n\n")) }));
+        Assert.Equal([new ChunkMessage("d", Hi), new ErrorMessage("d", 502, "Backend connection lost: reset", Retryable: false)],
+            await Forward(dropped, Request("d", "{}", stream: true)));
+    }
+
+    /// <summary>A backend body that breaks off with an I/O error after its text, like a reset connection.</summary>
+    private sealed class DroppingStream(string text) : MemoryStream(Encoding.UTF8.GetBytes(text))
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct = default)
+        {
+            var read = await base.ReadAsync(buffer, ct);
+            return read > 0 ? read : throw new IOException("reset");
+        }
     }
 
     [Fact]

@@ -71,9 +71,18 @@ public sealed class BackendForwarder(BackendHttp http, IBackend backend)
                 return new ForwardResult(null, watch.Elapsed);
             }
 
-            return request.Stream
-                ? await StreamAsync(request, response, context, forwardUsageChunk, watch, ct)
-                : await RespondAsync(request, response, context, watch, ct);
+            try
+            {
+                return request.Stream
+                    ? await StreamAsync(request, response, context, forwardUsageChunk, watch, ct)
+                    : await RespondAsync(request, response, context, watch, ct);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or IOException)
+            {
+                await context.SendAsync(new ErrorMessage(request.RequestId, 502,
+                    $"Backend connection lost: {ex.Message}", Retryable: !context.Started));
+                return new ForwardResult(null, watch.Elapsed);
+            }
         }
     }
 
