@@ -1,240 +1,214 @@
-using System.Globalization;
-using System.Net;
 using System.Text.Json.Serialization;
-using Vallaria.LlmProxy.Contracts;
 
 namespace Vallaria.LlmProxy.Agent.Configuration;
 
-public sealed class BackendConfig
+/// <summary>
+///     Konfiguration des Agent-Prozesses (platform-standard-Pfad, JSON).
+///     <list type="bullet">
+///         <item>Ohne Modellwechsel: <see cref="Models" /> + <see cref="Backend" /> (wie bisher).</item>
+///         <item>
+///             Mit Modellwechsel (<see cref="Switching" />): <see cref="Profiles" />, je ein Modell
+///             mit eigenem Backend – der Agent lädt im Einsatz genau eines.
+///         </item>
+///     </list>
+///     Ein Alias gibt es mit beiden Formen genau einmal.
+/// </summary>
+public sealed class AgentConfig
 {
-    /// <summary>'external' = extern laufendes Backend beobachten; 'process' = Befehl starten/stoppen; 'llama-server' = llama.cpp starten/stoppen.</summary>
-    public string Kind { get; set; } = "external";
+    /// <summary>Server-Basis-URL, z.B. "https://llm-proxy.example".</summary>
+    public string? Server { get; set; }
 
-    // external
+    /// <summary>Feste Agent-ID – wird einmalig von 'enroll' gesetzt.</summary>
+    public Guid? AgentId { get; set; }
 
-    /// <summary>Basis-URL des lokalen OpenAI-kompatiblen Backends, z. B. http://127.0.0.1:8000/v1.</summary>
-    public string? BaseUrl { get; set; }
+    public string? Name { get; set; }
 
-    /// <summary>Optionaler Bearer-Token für das lokale Backend.</summary>
-    public string? ApiKey { get; set; }
+    /// <summary>Slots ohne Wechsel (= Summe der Slots in <see cref="Models" />).</summary>
+    public List<ModelConfig> Models { get; set; } = [];
 
-    // process
+    public BackendConfig Backend { get; set; } = new();
 
-    /// <summary>Programm, das das Backend startet (z. B. vLLM). Nur absolute Pfade – kein PATH-Suchen.</summary>
-    public string? Executable { get; set; }
+    /// <summary>Wechselprofile (alle modellgebunden); leer = klassischer Betrieb.</summary>
+    public List<ProfileConfig> Profiles { get; set; } = [];
 
-    // process + llama-server
+    public SwitchingConfig Switching { get; set; } = new();
 
-    /// <summary>Zusätzliche Argumente. Bei llama-server keine Optionen angeben, die der Agent selbst setzt. Als Argument übergebene Geheimnisse sind für alle Prozesse sichtbar – stattdessen die Umgebungsvariable.</summary>
-    public List<string> Args { get; set; } = [];
+    public GpuGuardConfig GpuGuard { get; set; } = new();
 
-    /// <summary>Umgebungsvariablen für den Kindprozess. Hier gehören Geheimnisse wie Hugging-Face- oder Model-Download-Token hin.</summary>
-    public Dictionary<string, string> Environment { get; set; } = [];
+    /// <summary>Wartefrist für laufende Anfragen beim Pausieren (Drain), Sekunden.</summary>
+    public int PauseGraceSeconds { get; set; } = 30;
 
-    /// <summary>Wie lange das Backend bis zur Bereitschaft haben darf (Modell laden kann lange dauern).</summary>
-    public int StartupTimeoutSeconds { get; set; } = 600;
+    /// <summary>Wartefrist für laufende Anfragen beim Herunterfahren, Sekunden.</summary>
+    public int ShutdownGraceSeconds { get; set; } = 10;
 
-    /// <summary>Zusätzliche Gesundheitscheck-URL (nur process); muss auf 127.0.0.1 bzw. localhost zeigen.</summary>
-    public string? HealthUrl { get; set; }
+    public LoggingConfig Logging { get; set; } = new();
 
-    /// <summary>Name der Umgebungsvariable, über die der Agent dem Backend einen bei jedem Start neu erzeugten Schlüssel übergibt (z. B. VLLM_API_KEY).</summary>
-    public string? ApiKeyEnvironmentVariable { get; set; }
+    public int TotalSlots => Models.Sum(m => Math.Max(0, m.Slots));
 
-    // llama-server
-
-    /// <summary>Modell-Datei (-m) oder Hugging-Face-Referenz (-hf).</summary>
-    public string? ModelPath { get; set; }
-
-    /// <summary>Portnummer, auf der llama-server lokal erreicht wird (0..65535).</summary>
-    public int Port { get; set; }
-
+    /// <summary>Ob mit Modellwechsel betrieben wird (Profile gefüllt).</summary>
     [JsonIgnore]
-    public bool IsLlamaServer => string.Equals(Kind, "llama-server", StringComparison.OrdinalIgnoreCase);
+    public bool UsesProfiles => Profiles.Count > 0;
 
-    [JsonIgnore]
-    public bool IsExternal => string.Equals(Kind, "external", StringComparison.OrdinalIgnoreCase);
+    /// <summary>
+    ///     Die wirksamen Profile: bei Wechselbetrieb die eigenen, sonst das eine Modell aus
+    ///     Models/Backend als Scheinprofil "default" (kein Server-Wechsel bei Befehlen).
+    /// </summary>
+    public IReadOnlyList<ProfileConfig> EffectiveProfiles() =>
+        UsesProfiles ? Profiles : [new ProfileConfig { Name = ProfileConfig.DefaultName, Models = Models, Backend = Backend }];
 
-    [JsonIgnore]
-    public bool IsProcess => string.Equals(Kind, "process", StringComparison.OrdinalIgnoreCase);
+    /// <summary>Alle Modelle über alle Profile – für das announce-Protokoll.</summary>
+    public IEnumerable<ModelConfig> AllModels() => EffectiveProfiles().SelectMany(p => p.Models);
 
-    /// <summary>Andere Arten als external gelten immer als konfiguriert; external erst, wenn ein Wert vom Standard abweicht.</summary>
-    [JsonIgnore]
-    public bool IsConfigured => !IsExternal
-        || !string.IsNullOrWhiteSpace(BaseUrl) || !string.IsNullOrWhiteSpace(ApiKey)
-        || !string.IsNullOrWhiteSpace(Executable) || !string.IsNullOrWhiteSpace(ModelPath) || Args.Count > 0
-        || Port != 0 || StartupTimeoutSeconds != new BackendConfig().StartupTimeoutSeconds || !string.IsNullOrWhiteSpace(HealthUrl)
-        || ApiKeyEnvironmentVariable != null || Environment.Count > 0;
-
-    /// <summary>Liest den Wert einer Option (z. B. --host) aus beiden Schreibweisen: "--host 127.0.0.1" und "--host=127.0.0.1".</summary>
-    private List<string> ArgumentValues(string name)
+    /// <summary>Das beim Start geladene Profil: Switching.Initial, sonst das erste.</summary>
+    public ProfileConfig InitialProfile()
     {
-        var values = new List<string>();
-        for (var i = 0; i < Args.Count; i++)
+        var profiles = EffectiveProfiles();
+        return profiles.FirstOrDefault(p => string.Equals(p.Name, Switching.Initial, StringComparison.Ordinal)) ?? profiles[0];
+    }
+
+    /// <summary>Alle Prüfungsfehler dieser Konfiguration (leer = gültig).</summary>
+    /// <param name="forRun">Die für den Dauerbetrieb nötigen Einstellungen mitprüfen (nicht für enroll).</param>
+    /// <param name="requireEnrollment">
+    ///     Die agent.id-Pflicht für den Dauerbetrieb – false für den Dienst, der sie zur
+    ///     Laufzeit erledigt: registriert er sich selbst, ist agent.json bis zum ersten
+    ///     Start unbeschrieben.
+    /// </param>
+    public IReadOnlyList<string> Validate(bool forRun = true, bool requireEnrollment = true)
+    {
+        var errors = new List<string>();
+        if (string.IsNullOrWhiteSpace(Server) || !Uri.TryCreate(Server, UriKind.Absolute, out var uri) ||
+            uri.Scheme is not ("https" or "http" or "wss" or "ws"))
+            errors.Add("'server' muss eine absolute http(s)-URL sein");
+
+        if (!forRun) return errors;
+
+        // agent.id gehört in agent.json (gibt enroll aus)
+        if (requireEnrollment && (AgentId is null || AgentId == Guid.Empty))
+            errors.Add("'agentId' fehlt – zuerst 'llmproxy-agent enroll' ausführen");
+
+        if (UsesProfiles) ValidateProfiles(errors);
+        else
         {
-            if (Args[i] == name)
-            {
-                values.Add(i + 1 < Args.Count ? Args[++i] : "");
-            }
-            else if (Args[i].StartsWith(name + "=", StringComparison.Ordinal))
-            {
-                values.Add(Args[i][(name.Length + 1)..]);
-            }
+            ValidateModels(Models, "models", errors);
+            errors.AddRange(Backend.Validate());
         }
-        return values;
+
+        var collisions = AllModels().GroupBy(m => m.Alias, StringComparer.Ordinal)
+            .Where(g => g.Count() > 1).Select(g => g.Key).ToList();
+        if (collisions.Count > 0)
+            errors.Add("Alias mehrfach konfiguriert: " + string.Join(", ", collisions));
+
+        if (PauseGraceSeconds < 0)
+            errors.Add("'pauseGraceSeconds' darf nicht negativ sein");
+
+        if (ShutdownGraceSeconds < 0)
+            errors.Add("'shutdownGraceSeconds' darf nicht negativ sein");
+
+        if (GpuGuard.IntervalSeconds < 1)
+            errors.Add("'gpuGuard.intervalSeconds' muss >= 1 sein");
+
+        if (GpuGuard.ForeignUtilizationPercent is < 0 or > 100)
+            errors.Add("'gpuGuard.foreignUtilizationPercent' muss 0..100 sein (0 = aus)");
+
+        return errors;
     }
 
-    private static bool IsLoopback(string host)
+    private static void ValidateModels(List<ModelConfig> models, string path, List<string> errors)
     {
-        var trimmed = host.Trim('[', ']');
-        return string.Equals(host, "localhost", StringComparison.OrdinalIgnoreCase)
-            || (IPAddress.TryParse(trimmed, out var address) && IPAddress.IsLoopback(address));
+        if (models.Count == 0)
+            errors.Add($"'{path}' ist leer – mindestens ein Eintrag {{ alias, backendModel, slots }} nötig");
+
+        foreach (var (model, i) in models.Select((m, i) => (m, i)))
+        {
+            if (string.IsNullOrWhiteSpace(model.Alias)) errors.Add($"{path}[{i}].alias fehlt");
+            if (string.IsNullOrWhiteSpace(model.BackendModel)) errors.Add($"{path}[{i}].backendModel fehlt");
+            if (model.Slots < 1) errors.Add($"{path}[{i}].slots muss >= 1 sein");
+        }
     }
+
+    private void ValidateProfiles(List<string> errors)
+    {
+        if (Models.Count > 0 || Backend.IsConfigured)
+            errors.Add("'models'/'backend' und 'profiles' schließen sich aus – mit Modellwechsel alles unter 'profiles'");
+        if (Profiles.Count < 2)
+            errors.Add("'profiles' braucht mindestens zwei Einträge – für ein Modell 'models' + 'backend' verwenden");
+
+        foreach (var (p, i) in Profiles.Select((p, i) => (p, i)))
+        {
+            var path = $"profiles[{i}]";
+            if (string.IsNullOrWhiteSpace(p.Name)) errors.Add(path + ".name fehlt");
+            ValidateModels(p.Models, path + ".models", errors);
+            errors.AddRange(p.Backend.Validate().Select(e => path + "." + e));
+            if (p.Backend.IsExternal)
+                errors.Add($"{path}.backend.kind 'external' geht nicht mit Modellwechsel – der Agent muss das Backend starten und beenden können (llama-server oder process)");
+        }
+
+        var duplicates = Profiles.Where(p => !string.IsNullOrWhiteSpace(p.Name)).GroupBy(p => p.Name, StringComparer.Ordinal)
+            .Where(g => g.Count() > 1).Select(g => g.Key).ToList();
+        if (duplicates.Count > 0)
+            errors.Add("Profilname mehrfach: " + string.Join(", ", duplicates));
+
+        if (!string.IsNullOrWhiteSpace(Switching.Initial) &&
+            Profiles.All(p => !string.Equals(p.Name, Switching.Initial, StringComparison.Ordinal)))
+            errors.Add("'switching.initial' '" + Switching.Initial + "' ist kein Profilname");
+
+        errors.AddRange(Switching.Validate());
+    }
+}
+
+/// <summary>Eine einzelne Wechselkonfiguration: Name + Modelle + zugehöriges (alleiniges) Backend.</summary>
+public sealed class ProfileConfig
+{
+    /// <summary>Profilname des Scheinprofils für den klassischen (nicht-wechselnden) Betrieb.</summary>
+    public const string DefaultName = "default";
+
+    public string Name { get; set; } = "";
+
+    public List<ModelConfig> Models { get; set; } = [];
+
+    public BackendConfig Backend { get; set; } = new();
+
+    [JsonIgnore]
+    public int TotalSlots => Models.Sum(m => Math.Max(0, m.Slots));
+}
+
+/// <summary>Tempo des Modellwechsels (agent.json "switching").</summary>
+public sealed class SwitchingConfig
+{
+    /// <summary>Profil, das der Agent beim Start lädt; leer = erstes Profil.</summary>
+    public string? Initial { get; set; }
+
+    /// <summary>Mindestzeit zwischen zwei Wechseln – schützt vor laufend neu geladenen Modellen.</summary>
+    public int MinLoadedSeconds { get; set; } = 600;
+
+    /// <summary>So lange ohne Inflight, bevor automatisch zurückgewechselt wird, Sekunden.</summary>
+    public int IdleSeconds { get; set; } = 30;
+
+    /// <summary>Wartefrist für laufende Anfragen beim Abräumen, Sekunden.</summary>
+    public int DrainSeconds { get; set; } = 120;
+
+    /// <summary>Wartefrist fürs Entladen des Modells, Sekunden.</summary>
+    public int UnloadTimeoutSeconds { get; set; } = 120;
+
+    /// <summary>So lange bleiben Jobs mit dem alten Modell in die Slots lassen, falls ein Wechsel mit echtem Inflight scheitert.</summary>
+    public int RetryGraceSeconds { get; set; } = 60;
 
     public IEnumerable<string> Validate()
     {
-        if (IsExternal || IsProcess)
-        {
-            if (string.IsNullOrWhiteSpace(BaseUrl) || !Uri.TryCreate(BaseUrl, UriKind.Absolute, out var backend)
-                || backend.Scheme is not ("http" or "https"))
-            {
-                yield return "backend.baseUrl muss eine absolute http(s)-URL sein (z. B. http://127.0.0.1:8000/v1)";
-            }
-        }
-        if (IsProcess)
-        {
-            if (string.IsNullOrWhiteSpace(Executable))
-            {
-                yield return "backend.executable fehlt (Programm, das das Backend startet, z. B. /opt/vllm/bin/vllm)";
-            }
-            else if (!Path.IsPathFullyQualified(Executable))
-            {
-                yield return "backend.executable muss ein absoluter Pfad sein (z. B. /opt/vllm/bin/vllm), kein Programmname";
-            }
-            if (!string.IsNullOrWhiteSpace(HealthUrl))
-            {
-                if (!Uri.TryCreate(HealthUrl, UriKind.Absolute, out var health)
-                    || health.Scheme is not ("http" or "https"))
-                {
-                    yield return "backend.healthUrl muss eine absolute http(s)-URL sein";
-                }
-                else if (!IsLoopback(health.Host))
-                {
-                    yield return "backend.healthUrl muss auf 127.0.0.1 bzw. localhost zeigen (die Prüfung sendet den Schlüssel mit), nicht auf " + health.Host;
-                }
-            }
-            if (ApiKeyEnvironmentVariable is { } variable
-                && (variable.Length == 0 || variable.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '_')))
-            {
-                yield return "backend.apiKeyEnvironmentVariable darf nur Buchstaben, Ziffern und _ enthalten";
-            }
-            if (ApiKeyEnvironmentVariable == null)
-            {
-                yield return "backend.apiKeyEnvironmentVariable fehlt (vLLM: VLLM_API_KEY); ohne Schlüssel könnte jeder lokale Prozess das Backend nutzen";
-            }
-            if (!string.IsNullOrWhiteSpace(ApiKey))
-            {
-                yield return "backend.apiKey gilt bei process nicht: Der Agent erzeugt bei jedem Start einen Schlüssel und übergibt ihn über apiKeyEnvironmentVariable";
-            }
-            if (StartupTimeoutSeconds < 1)
-            {
-                yield return "backend.startupTimeoutSeconds muss >= 1 sein";
-            }
-            var arguments_hosts = ArgumentValues("--host");
-            var arguments_ports = ArgumentValues("--port");
-            foreach (var (option, values) in new[] { ("--host", arguments_hosts), ("--port", arguments_ports) })
-            {
-                if (values.Count > 1)
-                {
-                    yield return "backend.args: " + option + " mehrfach angegeben; nur einmal verwenden";
-                }
-            }
-            foreach (var value in arguments_ports)
-            {
-                if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var portArg) || portArg is < 1 or > 65535)
-                {
-                    yield return "backend.args: --port '" + value + "' ist keine Portnummer (1..65535)";
-                }
-                else if (Uri.TryCreate(BaseUrl, UriKind.Absolute, out var backend) && backend.Port != portArg)
-                {
-                    yield return $"backend.baseUrl (Port {backend.Port}) passt nicht zu --port {portArg} in backend.args";
-                }
-            }
-            if (Uri.TryCreate(BaseUrl, UriKind.Absolute, out var backendUri) && !IsLoopback(backendUri.Host))
-            {
-                yield return "backend.baseUrl muss auf 127.0.0.1 bzw. localhost zeigen (Backend nur lokal erreichbar), nicht auf " + backendUri.Host;
-            }
-            if (arguments_hosts.Count == 0)
-            {
-                yield return "backend.args: --host fehlt (z. B. --host 127.0.0.1); ohne bindet etwa vLLM an alle Adressen";
-            }
-            foreach (var host in arguments_hosts.Where(h => !IsLoopback(h)).Distinct(StringComparer.Ordinal))
-            {
-                yield return host.Length == 0
-                    ? "backend.args: --host ohne Wert (z. B. --host 127.0.0.1)"
-                    : "backend.args: --host " + host + " macht das Backend von außen erreichbar; --host 127.0.0.1 verwenden";
-            }
-            if (Args.Any(a => a == "--api-key" || a.StartsWith("--api-key=", StringComparison.Ordinal)))
-            {
-                yield return "backend.args darf --api-key nicht enthalten (für alle Prozesse sichtbar); apiKeyEnvironmentVariable oder environment verwenden";
-            }
-        }
-        else if (IsLlamaServer)
-        {
-            if (string.IsNullOrWhiteSpace(Executable))
-            {
-                yield return "backend.executable fehlt (Pfad zu llama-server)";
-            }
-            if (string.IsNullOrWhiteSpace(ModelPath) && !Args.Any(a => ModelArgs.Contains(a, StringComparer.Ordinal)))
-            {
-                yield return "backend.modelPath fehlt";
-            }
-            foreach (var arg in Args.Where(a => ReservedArgs.Contains(a.Split('=')[0], StringComparer.Ordinal)).Distinct())
-            {
-                yield return "backend.args darf '" + arg + "' nicht enthalten (setzt der Agent selbst bzw. würde Prompts loggen)";
-            }
-            if (Port is < 0 or > 65535)
-            {
-                yield return "backend.port muss 0..65535 sein";
-            }
-            if (StartupTimeoutSeconds < 1)
-            {
-                yield return "backend.startupTimeoutSeconds muss >= 1 sein";
-            }
-        }
-        else if (!IsExternal)
-        {
-            yield return $"backend.kind '{Kind}' unbekannt (erlaubt: external, llama-server, process)";
-        }
+        if (MinLoadedSeconds < 0) yield return "'switching.minLoadedSeconds' darf nicht negativ sein";
+        if (IdleSeconds < 1) yield return "'switching.idleSeconds' muss >= 1 sein";
+        if (DrainSeconds < 0) yield return "'switching.drainSeconds' darf nicht negativ sein";
+        if (UnloadTimeoutSeconds < 1) yield return "'switching.unloadTimeoutSeconds' muss >= 1 sein";
+        if (RetryGraceSeconds < 0) yield return "'switching.retryGraceSeconds' darf nicht negativ sein";
     }
-
-    /// <summary>Reservierte Optionen, die der Agent selbst setzt (kollidieren oder würden Prompts loggen).</summary>
-    private static readonly string[] ReservedArgs =
-        ["--host", "--port", "--parallel", "-np", "-v", "--verbose", "--log-verbose", "-lv", "--verbosity",
-         "--log-verbosity", "--api-key", "--api-key-file", "--slots"];
-
-    /// <summary>Optionen, in denen llama-server einen Modellpfad (oder eine Modell-URL) akzeptiert.</summary>
-    private static readonly string[] ModelArgs = ["-m", "--model", "-hf", "--hf-repo", "-mu", "--model-url"];
 }
 
-public sealed class GpuGuardConfig
+/// <summary>Ein Modell des Agents: Alias (für Clients) → Backend-Name + Slots.</summary>
+public sealed class ModelConfig
 {
-    public bool Enabled { get; set; }
+    public string Alias { get; set; } = "";
 
-    public List<string> AllowProcesses { get; set; } = [];
+    public string BackendModel { get; set; } = "";
 
-    public int IntervalSeconds { get; set; } = 5;
-    public int ClearSeconds { get; set; } = 30;
-    public int ForeignUtilizationPercent { get; set; } = 20;
-}
-
-/// <summary>Protokolleinstellungen des Agenten.</summary>
-public sealed class LoggingConfig
-{
-    public string Level { get; set; } = "Information";
-
-    /// <summary>Protokoll in eine Datei schreiben; ohne Angabe gilt der Standard des Agenten.</summary>
-    public bool? File { get; set; }
-
-    /// <summary>Ins Windows-Ereignisprotokoll schreiben.</summary>
-    public bool EventLog { get; set; }
+    public int Slots { get; set; } = 1;
 }
