@@ -56,7 +56,7 @@ public sealed class AgentConfig
     public IReadOnlyList<ProfileConfig> EffectiveProfiles() =>
         UsesProfiles ? Profiles : [new ProfileConfig { Name = ProfileConfig.DefaultName, Models = Models, Backend = Backend }];
 
-    /// <summary>Alle Modelle über alle Profile – für das announce-Protokoll.</summary>
+    /// <summary>Alle Modelle über alle Profile – für die Slots und die Alias-Prüfung.</summary>
     public IEnumerable<ModelConfig> AllModels() => EffectiveProfiles().SelectMany(p => p.Models);
 
     /// <summary>Das beim Start geladene Profil: Switching.Initial, sonst das erste.</summary>
@@ -69,9 +69,8 @@ public sealed class AgentConfig
     /// <summary>Alle Prüfungsfehler dieser Konfiguration (leer = gültig).</summary>
     /// <param name="forRun">Die für den Dauerbetrieb nötigen Einstellungen mitprüfen (nicht für enroll).</param>
     /// <param name="requireEnrollment">
-    ///     Die agent.id-Pflicht für den Dauerbetrieb – false für den Dienst, der sie zur
-    ///     Laufzeit erledigt: registriert er sich selbst, ist agent.json bis zum ersten
-    ///     Start unbeschrieben.
+    ///     Die agentId-Pflicht für den Dauerbetrieb – false für
+    ///     <c>validate-config --skip-enrollment</c>, die Prüfung vor dem enroll.
     /// </param>
     public IReadOnlyList<string> Validate(bool forRun = true, bool requireEnrollment = true)
     {
@@ -82,7 +81,7 @@ public sealed class AgentConfig
 
         if (!forRun) return errors;
 
-        // agent.id gehört in agent.json (gibt enroll aus)
+        // agentId gehört in agent.json (gibt enroll aus)
         if (requireEnrollment && (AgentId is null || AgentId == Guid.Empty))
             errors.Add("'agentId' fehlt – zuerst 'llmproxy-agent enroll' ausführen");
 

@@ -151,7 +151,7 @@ public sealed class LocalControlServer(LocalControlHandler handler, AgentRuntime
          new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.InteractiveSid, null),
          PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize,
          System.Security.AccessControl.AccessControlType.Allow));
-      // erhöhte Gegenstücke: Unter UAC läuft der Benutzer mit zwei Startrecht-Token.
+      // erhöhte Gegenstücke: Unter UAC läuft der Benutzer mit zwei Zugriffstoken.
       security.AddAccessRule(new PipeAccessRule(
          new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null),
          PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize,

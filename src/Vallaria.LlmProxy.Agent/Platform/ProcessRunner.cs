@@ -6,7 +6,7 @@ namespace Vallaria.LlmProxy.Agent.Platform;
 /// <summary>Ergebnis eines Programmlaufs.</summary>
 public sealed record ProcessResult(int ExitCode, string StandardOutput);
 
-/// <summary>Ein gestarteter, führbarer Vorgang.</summary>
+/// <summary>Ein gestarteter Kindprozess.</summary>
 public interface IChildProcess : IDisposable
 {
     int Id { get; }

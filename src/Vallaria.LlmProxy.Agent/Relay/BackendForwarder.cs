@@ -9,7 +9,7 @@ using Vallaria.LlmProxy.Contracts.Messages;
 namespace Vallaria.LlmProxy.Agent.Relay;
 
 /// <summary>
-/// Sends a relayed request to the LLM backend and reports the outcome back to the staff member:
+/// Sends a relayed request to the LLM backend and reports the outcome back to the client:
 /// the full JSON body as one <see cref="ResponseMessage"/>, or a sequence of
 /// <see cref="ChunkMessage"/>s closed by an <see cref="EndMessage"/>. The session owns the
 /// wire; the forwarder picks one reply through the <see cref="IForwardContext"/>, so a
@@ -153,7 +153,7 @@ public sealed class BackendForwarder(BackendHttp http, IBackend backend)
             if (StreamChunk.TryGetError(data, out var errorStatus, out var errorMessage))
             {
                 // Retryable only before any chunk: a stream that already started cannot
-                // be retried (tokens were already delivered to the staff member).
+                // be retried (tokens were already delivered to the client).
                 await context.SendAsync(new ErrorMessage(request.RequestId, errorStatus,
                     errorMessage, Retryable: !context.Started && errorStatus >= 500));
                 return new ForwardResult(null, watch.Elapsed);
@@ -201,7 +201,7 @@ public static class StreamChunk
     /// <summary>
     /// Whether a stream data event carries an in-band error (an {"error": ...} member,
     /// optionally with a "code" and a "message"). Such an event would otherwise relay as an
-    /// ordinary chunk and the failure would look like success to the staff member.
+    /// ordinary chunk and the failure would look like success to the client.
     /// </summary>
     public static bool TryGetError(string data, out int status, out string message)
     {

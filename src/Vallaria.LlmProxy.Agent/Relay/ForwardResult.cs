@@ -1,7 +1,7 @@
 namespace Vallaria.LlmProxy.Agent.Relay;
 
 /// <summary>
-/// Ergebnis einer Weiterleitung an den Anbieter: Ausgabe-Tokens und Dauer (Root-Plan §7.1 c).
+/// Ergebnis einer Weiterleitung an den Anbieter: Ausgabe-Tokens und Dauer.
 /// </summary>
 /// <param name="CompletionTokens">
 /// Tokenzahl der Anbieter-Antwort; null, wo die Anbieter-Antwort keine verwertbaren

@@ -4,10 +4,9 @@ using Vallaria.LlmProxy.Contracts.Messages;
 namespace Vallaria.LlmProxy.Agent.Relay;
 
 /// <summary>
-/// Trasporto host-agnostico delle risposte forwardate. In produzione e' il
-/// tunnel WebSocket verso l'hub; nei test e' un sink in memoria. Separare
-/// questa interfaccia dalla direzione matchmaker rende ForwardCoordinator
-/// verificabile senza rete (specifica §3, §4.4 passi 5-6).
+/// Trasporto delle risposte inoltrate. In produzione e' la connessione
+/// WebSocket verso il server; nei test e' un sink in memoria. Questa
+/// interfaccia rende BackendForwarder verificabile senza rete.
 /// </summary>
 public interface IForwardContext
 {
@@ -15,7 +14,7 @@ public interface IForwardContext
     bool Started { get; }
     void MarkStarted();
 
-    /// <summary>Invia un messaggio al client. False se kill flag o trasporto
-    /// cancellati/non disponibili: il caller puo' mappare in 0x07.</summary>
+    /// <summary>Invia un messaggio al server. False se la connessione non e'
+    /// aperta o l'invio fallisce.</summary>
     Task<bool> SendAsync(AgentMessage message);
 }

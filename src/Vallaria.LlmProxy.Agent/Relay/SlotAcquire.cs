@@ -4,19 +4,17 @@ using Microsoft.Extensions.Logging;
 
 namespace Vallaria.LlmProxy.Agent.Relay;
 
-/// <summary>Esito dello slot di concorrenza per-profilo consegnato dal
-/// processor all'engine adapter (specifica §3.2, §4.4 step 4).</summary>
+/// <summary>Esito di <see cref="SlotManager.Acquire"/> per un alias.</summary>
 public enum SlotAcquire
 {
     Acquired,
 
-    /// <summary>Non si sa (boot race): l'adapter decide dalla propria
-    /// capacita' e ritenta in Admit se accettata ma assente.</summary>
+    /// <summary>Alias non configurato su questo agent.</summary>
     Unknown,
 
-    /// <summary>Capacita' confermata assente: passare al caricamento</summary>
+    /// <summary>Alias non nel profilo caricato.</summary>
     NotLoaded,
 
-    /// <summary>Capacita' confermata esaurita (&gt;= max_concurrency)</summary>
+    /// <summary>Tutti gli slot dell'alias occupati.</summary>
     Full,
 }

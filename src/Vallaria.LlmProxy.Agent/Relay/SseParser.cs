@@ -23,7 +23,7 @@ public static class SseParser
 
 /// <summary>
 /// Reads one SSE event at a time from a line reader: consecutive data: lines of one event
-/// are joined with '\n' into a single payload (message-data's concatenation rule), and
+/// are joined with '\n' into a single payload (the SSE rule for an event's data buffer), and
 /// blank-line event framing is handled here instead of by each consumer.
 /// </summary>
 public sealed class SseEventReader(TextReader reader)

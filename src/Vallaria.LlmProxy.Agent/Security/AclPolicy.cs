@@ -13,8 +13,8 @@ public sealed record AclSnapshot(
     IReadOnlyList<AclEntry> Entries);
 
 /// <summary>
-/// Die Einrichtung des daten-/konfigurationsbezogenen ACLs und seine Prüfung beim Start
-/// (Root-Plan v19 §8.11). Bewusst ohne <c>System.Security.AccessControl</c>: Die Entscheidung, ob
+/// Die Einrichtung des daten-/konfigurationsbezogenen ACLs und seine Prüfung beim Start.
+/// Bewusst ohne <c>System.Security.AccessControl</c>: Die Entscheidung, ob
 /// eine geplante Rechtlage eingehalten wird, ist reine Logik und muss dort testbar sein, wo kein
 /// Windows läuft.
 /// </summary>

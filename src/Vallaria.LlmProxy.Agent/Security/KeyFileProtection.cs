@@ -89,7 +89,7 @@ public abstract class KeyFileProtection
 }
 
 /// <summary>
-/// Windows: Schutzrechte auf die Schlüsseldatei und das Datenverzeichnis (Anhang C) nach
+/// Windows: Schutzrechte auf die Schlüsseldatei und das Datenverzeichnis nach
 /// <see cref="WindowsAcl"/>.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]

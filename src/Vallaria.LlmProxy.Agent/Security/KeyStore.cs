@@ -6,7 +6,7 @@ using Vallaria.LlmProxy.Contracts;
 namespace Vallaria.LlmProxy.Agent.Security;
 
 /// <summary>
-/// Hält den Agent-Schlüssel außerhalb der Anwendungsordner (Anhang C, G27) und verschlüsselt ihn auf Windows.
+/// Hält den Agent-Schlüssel außerhalb der Anwendungsordner und verschlüsselt ihn auf Windows.
 /// </summary>
 public static class KeyStore
 {

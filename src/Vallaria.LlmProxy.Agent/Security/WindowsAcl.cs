@@ -4,7 +4,7 @@ using System.Security.Principal;
 namespace Vallaria.LlmProxy.Agent.Security;
 
 /// <summary>
-/// Einrichtung und Prüfung der ACLs unter Windows (Root-Plan v19 §8.11, Anhang C). Komplett hier –
+/// Einrichtung und Prüfung der ACLs unter Windows. Komplett hier –
 /// weder die CLI noch der Installer duplizieren die Regeln oder die Deutung.
 /// </summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
@@ -96,7 +96,7 @@ public static class WindowsAcl
         new FileInfo(path).SetAccessControl(security);
     }
 
-    /// <summary>Was am tatsächlichen ACL normwidrige Rechte hinterlässt (Anhang C).</summary>
+    /// <summary>Was am tatsächlichen ACL normwidrige Rechte hinterlässt.</summary>
     public static IReadOnlyList<string> CheckDataDirectory(AgentPaths paths)
     {
         var currentUser = CurrentUserSid();

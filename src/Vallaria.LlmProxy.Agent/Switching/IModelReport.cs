@@ -3,8 +3,8 @@ using Vallaria.LlmProxy.Contracts.Messages;
 namespace Vallaria.LlmProxy.Agent.Switching;
 
 /// <summary>
-/// Vista read-only del coordinator per gli StateReport verso l'hub
-/// (specifica §6.3).
+/// Vista dei modelli e del cambio per hello/heartbeat verso il server e per lo
+/// stato locale; riceve le richieste di profilo (demand).
 /// </summary>
 public interface IModelReport
 {

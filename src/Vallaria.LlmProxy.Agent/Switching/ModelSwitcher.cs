@@ -174,7 +174,7 @@ public sealed class ModelSwitcher : IBackend, IModelReport
         }
     }
 
-    /// <summary>Geladenes Profil voran, damit der Betreuer es zuerst fragt.</summary>
+    /// <summary>Geladenes Profil voran, damit der Server es zuerst fragt.</summary>
     public ModelLists Lists()
     {
         ObserveReady();
