@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Vallaria.LlmProxy.Agent;
 
 public sealed class AgentPaths

@@ -1,9 +1,4 @@
-using System.ServiceProcess;
 using Vallaria.LlmProxy.Agent.Cli;
-using Vallaria.LlmProxy.Agent.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
 
 namespace Vallaria.LlmProxy.Agent;
 

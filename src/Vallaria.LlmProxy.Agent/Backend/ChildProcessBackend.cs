@@ -1,6 +1,5 @@
 using System.Net;
 using System.Runtime.ExceptionServices;
-using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.Connection;
 using Vallaria.LlmProxy.Agent.Platform;
 using Vallaria.LlmProxy.Agent.State;

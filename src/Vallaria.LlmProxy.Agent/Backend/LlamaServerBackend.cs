@@ -2,10 +2,8 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using Vallaria.LlmProxy.Agent.Configuration;
-using Vallaria.LlmProxy.Agent.Connection;
 using Vallaria.LlmProxy.Agent.Platform;
 using Vallaria.LlmProxy.Agent.State;
-using Vallaria.LlmProxy.Contracts;
 using Microsoft.Extensions.Logging;
 
 namespace Vallaria.LlmProxy.Agent.Backend;

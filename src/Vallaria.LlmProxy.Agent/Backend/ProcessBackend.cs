@@ -1,9 +1,6 @@
-using System.IO;
 using Vallaria.LlmProxy.Agent.Configuration;
-using Vallaria.LlmProxy.Agent.Connection;
 using Vallaria.LlmProxy.Agent.Platform;
 using Vallaria.LlmProxy.Agent.State;
-using Vallaria.LlmProxy.Contracts;
 using Microsoft.Extensions.Logging;
 
 namespace Vallaria.LlmProxy.Agent.Backend;

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Vallaria.LlmProxy.Contracts;
 
 namespace Vallaria.LlmProxy.Agent.Configuration;

@@ -1,4 +1,3 @@
-using Vallaria.LlmProxy.Agent.Args;
 using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.Relay;
 using Vallaria.LlmProxy.Agent.State;

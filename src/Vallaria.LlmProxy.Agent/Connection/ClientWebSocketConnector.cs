@@ -1,5 +1,4 @@
 using System.Net.WebSockets;
-using Vallaria.LlmProxy.Agent.Configuration;
 
 namespace Vallaria.LlmProxy.Agent.Connection;
 

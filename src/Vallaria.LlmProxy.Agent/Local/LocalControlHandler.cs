@@ -1,9 +1,7 @@
-using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.Connection;
 using Vallaria.LlmProxy.Agent.State;
 using Vallaria.LlmProxy.Agent.Switching;
 using Vallaria.LlmProxy.Contracts.Local;
-using Vallaria.LlmProxy.Contracts.Messages;
 
 using Microsoft.Extensions.Logging;
 

@@ -1,7 +1,4 @@
-using System.IO;
 using System.IO.Pipes;
-
-using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Contracts.Local;
 
 using Microsoft.Extensions.Hosting;

@@ -1,4 +1,3 @@
-using System.Threading.Tasks;
 using Vallaria.LlmProxy.Contracts.Messages;
 
 namespace Vallaria.LlmProxy.Agent.Relay;

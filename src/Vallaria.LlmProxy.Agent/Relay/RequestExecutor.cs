@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.State;
 using Vallaria.LlmProxy.Contracts.Messages;
 

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using Vallaria.LlmProxy.Contracts.Messages;
-using Microsoft.Extensions.Logging;
-
 namespace Vallaria.LlmProxy.Agent.Relay;
 
 /// <summary>Esito di <see cref="SlotManager.Acquire"/> per un alias.</summary>

@@ -1,6 +1,3 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
-
 namespace Vallaria.LlmProxy.Agent.Security;
 
 public sealed record AclEntry(

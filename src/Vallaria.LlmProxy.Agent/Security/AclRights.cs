@@ -1,8 +1,3 @@
-using System;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using Vallaria.LlmProxy.Contracts.Messages;
-
 namespace Vallaria.LlmProxy.Agent.Security;
 
 [Flags]

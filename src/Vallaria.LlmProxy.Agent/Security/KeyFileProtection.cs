@@ -1,8 +1,3 @@
-using System.Buffers.Binary;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Vallaria.LlmProxy.Contracts;
-
 namespace Vallaria.LlmProxy.Agent.Security;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using Vallaria.LlmProxy.Agent.Backend;
 using Vallaria.LlmProxy.Contracts.Availability;
 using Vallaria.LlmProxy.Contracts.Messages;
 

@@ -2,7 +2,6 @@ using Vallaria.LlmProxy.Agent.Backend;
 using Vallaria.LlmProxy.Agent.Configuration;
 using Vallaria.LlmProxy.Agent.Hardware;
 using Vallaria.LlmProxy.Agent.Relay;
-using Vallaria.LlmProxy.Contracts.Messages;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

@@ -1,5 +1,3 @@
-using Vallaria.LlmProxy.Agent.State;
-
 namespace Vallaria.LlmProxy.Agent.Switching;
 
 public static class SwitchPlanner

@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using Vallaria.LlmProxy.Agent.Configuration;
 
 namespace Vallaria.LlmProxy.Agent.Switching;
