@@ -126,7 +126,6 @@ public abstract class ChildProcessBackend : IBackend
                 onUp();
                 _logger.LogInformation("{Backend} bereit", DisplayName);
                 await MonitorAsync(process, spec.HealthUrl, ct);
-                healthy = true;
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }

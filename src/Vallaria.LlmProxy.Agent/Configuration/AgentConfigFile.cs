@@ -89,9 +89,7 @@ public static class AgentConfigFile
         {
             // Ungültiges JSON meldet die Deserialisierung.
         }
-        var unique = new List<string>();
-        unique.AddRange(found.Distinct(StringComparer.OrdinalIgnoreCase));
-        return unique;
+        return found.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     public static string DuplicatePropertyMessage(string key)

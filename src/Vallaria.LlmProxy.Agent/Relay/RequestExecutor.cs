@@ -124,14 +124,12 @@ public sealed class RequestExecutor
 
     internal static TimeSpan RemainingTime(RequestMessage request, DateTimeOffset receivedAt)
     {
-        long value;
         if (!request.TimeoutMs.HasValue)
         {
             return request.Deadline - receivedAt;
         }
 
-        value = request.TimeoutMs.GetValueOrDefault();
-        return TimeSpan.FromMilliseconds(Math.Max(0L, value));
+        return TimeSpan.FromMilliseconds(Math.Max(0L, request.TimeoutMs.GetValueOrDefault()));
     }
 
     /// <summary>Bricht einen Auftrag auf Anweisung des Servers ab.</summary>
@@ -173,12 +171,11 @@ public sealed class RequestExecutor
                 reason = AbortReason.Pause;
                 break;
         }
-        AbortReason reason2 = reason;
-        foreach (InFlight value in _inFlight.Values)
+        foreach (InFlight flight in _inFlight.Values)
         {
-            if (value.Abort(reason2))
+            if (flight.Abort(reason))
             {
-                _logger.LogInformation("Auftrag {RequestId} nach Ablauf der Frist abgebrochen ({Reason})", value.Request.RequestId, reason2);
+                _logger.LogInformation("Auftrag {RequestId} nach Ablauf der Frist abgebrochen ({Reason})", flight.Request.RequestId, reason);
             }
         }
     }
@@ -186,9 +183,9 @@ public sealed class RequestExecutor
     /// <summary>Bricht alle Aufträge ab – beim Shutdown.</summary>
     public void AbortAll(AbortReason reason)
     {
-        foreach (InFlight value in _inFlight.Values)
+        foreach (InFlight flight in _inFlight.Values)
         {
-            value.Abort(reason);
+            flight.Abort(reason);
         }
     }
 
@@ -200,14 +197,14 @@ public sealed class RequestExecutor
     {
         while (!_inFlight.IsEmpty)
         {
-            Task[] array = _inFlight.Values.Select((InFlight f) => f.Task).OfType<Task>().ToArray();
-            if (array.Length == 0)
+            Task[] tasks = _inFlight.Values.Select(f => f.Task).OfType<Task>().ToArray();
+            if (tasks.Length == 0)
             {
                 await Task.Delay(10, ct);
                 continue;
             }
 
-            await Task.WhenAll(array).WaitAsync(ct);
+            await Task.WhenAll(tasks).WaitAsync(ct);
         }
     }
 
@@ -219,11 +216,9 @@ public sealed class RequestExecutor
             try
             {
                 ForwardResult forwardResult = await _forwarder.ForwardAsync(request, flight, flight.Token);
-                int? completionTokens = forwardResult.CompletionTokens;
-                if (completionTokens.HasValue)
+                if (forwardResult.CompletionTokens is { } completionTokens)
                 {
-                    int value = completionTokens.GetValueOrDefault();
-                    _runtime.RecordThroughput(value, forwardResult.Duration);
+                    _runtime.RecordThroughput(completionTokens, forwardResult.Duration);
                 }
             }
             catch (OperationCanceledException) when (flight.Token.IsCancellationRequested)
@@ -238,7 +233,7 @@ public sealed class RequestExecutor
         }
         finally
         {
-            _inFlight.TryRemove(request.RequestId, out var _);
+            _inFlight.TryRemove(request.RequestId, out _);
             _slots.Release(request.Alias);
             flight.Dispose();
         }
@@ -263,19 +258,18 @@ public sealed class RequestExecutor
                 text = null;
                 break;
         }
-        string? text2 = text;
-        if (text2 == null)
+        if (text == null)
         {
             return;
         }
 
         if (!flight.Started)
         {
-            await _send(new ReleasedMessage(requestId, text2));
+            await _send(new ReleasedMessage(requestId, text));
         }
         else
         {
-            await _send(new ErrorMessage(requestId, 503, "Aborted by agent (" + text2 + ")"));
+            await _send(new ErrorMessage(requestId, 503, "Aborted by agent (" + text + ")"));
         }
     }
 

@@ -25,7 +25,7 @@ public sealed class SlotManager
     public SlotManager(AgentConfig config, TimeProvider? time = null)
     {
         _time = time ?? TimeProvider.System;
-        _models = config.AllModels().ToDictionary((ModelConfig m) => m.Alias, (ModelConfig m) => (m, new SemaphoreSlim(m.Slots, m.Slots)), StringComparer.Ordinal);
+        _models = config.AllModels().ToDictionary(m => m.Alias, m => (m, new SemaphoreSlim(m.Slots, m.Slots)), StringComparer.Ordinal);
         _loaded = Aliases(config.InitialProfile());
     }
 
@@ -38,10 +38,10 @@ public sealed class SlotManager
     /// <summary>Meldet ein Profil als geladen.</summary>
     public void SetLoaded(ProfileConfig? profile)
     {
-        HashSet<string> value = ((profile == null) ? new HashSet<string>(StringComparer.Ordinal) : Aliases(profile));
+        HashSet<string> loaded = profile == null ? new HashSet<string>(StringComparer.Ordinal) : Aliases(profile);
         using (_gate.EnterScope())
         {
-            _loaded = value;
+            _loaded = loaded;
         }
     }
 
@@ -52,7 +52,7 @@ public sealed class SlotManager
 
     public SlotAcquire Acquire(string alias)
     {
-        if (!_models.TryGetValue(alias, out (ModelConfig Config, SemaphoreSlim Slots) value))
+        if (!_models.TryGetValue(alias, out (ModelConfig Config, SemaphoreSlim Slots) entry))
         {
             return SlotAcquire.Unknown;
         }
@@ -64,7 +64,7 @@ public sealed class SlotManager
                 return SlotAcquire.NotLoaded;
             }
 
-            if (!value.Slots.Wait(0))
+            if (!entry.Slots.Wait(0))
             {
                 return SlotAcquire.Full;
             }
@@ -79,9 +79,9 @@ public sealed class SlotManager
 
     public void Release(string alias)
     {
-        if (_models.TryGetValue(alias, out (ModelConfig Config, SemaphoreSlim Slots) value))
+        if (_models.TryGetValue(alias, out (ModelConfig Config, SemaphoreSlim Slots) entry))
         {
-            value.Slots.Release();
+            entry.Slots.Release();
             Interlocked.Decrement(ref _busy);
             Touch();
         }
@@ -89,12 +89,12 @@ public sealed class SlotManager
 
     public int Busy(string alias)
     {
-        if (!_models.TryGetValue(alias, out (ModelConfig Config, SemaphoreSlim Slots) value))
+        if (!_models.TryGetValue(alias, out (ModelConfig Config, SemaphoreSlim Slots) entry))
         {
             return 0;
         }
 
-        return value.Config.Slots - value.Slots.CurrentCount;
+        return entry.Config.Slots - entry.Slots.CurrentCount;
     }
 
     public int TotalBusy => System.Threading.Volatile.Read(in _busy);
@@ -126,7 +126,7 @@ public sealed class SlotManager
 
     private static HashSet<string> Aliases(ProfileConfig profile)
     {
-        return profile.Models.Select((ModelConfig m) => m.Alias).ToHashSet(StringComparer.Ordinal);
+        return profile.Models.Select(m => m.Alias).ToHashSet(StringComparer.Ordinal);
     }
 
     private void Touch()

@@ -112,7 +112,6 @@ public sealed class ModelSwitcher : IBackend, IModelReport
             }
 
             retired.AsSpan().CopyTo(combined.AsSpan(index));
-            index += retired.Length;
             return combined;
         }
     }
@@ -415,7 +414,7 @@ public sealed class ModelSwitcher : IBackend, IModelReport
     private static string Describe(SwitchBlocker blocker)
     {
         var rest = blocker.Remaining is { } span ? $" noch {Math.Ceiling(span.TotalSeconds):F0} s" : "";
-        var reason = blocker.Reason switch
+        return blocker.Reason switch
         {
             "loading" => "geladenes Profil lädt noch",
             "busy" => $"Anfragen in Arbeit, Mindestverweildauer{rest}",
@@ -426,7 +425,6 @@ public sealed class ModelSwitcher : IBackend, IModelReport
             "cool-down" => $"Profil {blocker.Target} nach gescheiterten Ladeversuchen gesperrt{rest}",
             _ => blocker.Reason,
         };
-        return reason;
     }
 
     /// <summary>
@@ -467,8 +465,8 @@ public sealed class ModelSwitcher : IBackend, IModelReport
             "Modellwechsel {From} → {To} ({Reason}); {Busy} laufende Anfrage(n), Frist {Drain:F0} s",
             from.Name, to.Name, decision.Reason, _slots.TotalBusy, _settings.Drain.TotalSeconds);
 
-        var drainUntil2 = drainUntil + DrainSlack;
-        while (_slots.TotalBusy > 0 && _time.GetUtcNow() < drainUntil2)
+        var giveUpAt = drainUntil + DrainSlack;
+        while (_slots.TotalBusy > 0 && _time.GetUtcNow() < giveUpAt)
         {
             await Task.Delay(_options.SwitchCheckInterval, _time, ct);
         }
