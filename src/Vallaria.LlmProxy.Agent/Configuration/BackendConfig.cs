@@ -7,7 +7,7 @@ namespace Vallaria.LlmProxy.Agent.Configuration;
 public sealed class BackendConfig
 {
     /// <summary>'external' = extern laufendes Backend beobachten; 'process' = Befehl starten/stoppen; 'llama-server' = llama.cpp starten/stoppen.</summary>
-    public string Kind { get; set; } = "external";
+    public string Kind { get; set; } = BackendKinds.External;
 
     // external
 
@@ -48,13 +48,13 @@ public sealed class BackendConfig
     public int Port { get; set; }
 
     [JsonIgnore]
-    public bool IsLlamaServer => string.Equals(Kind, "llama-server", StringComparison.OrdinalIgnoreCase);
+    public bool IsLlamaServer => string.Equals(Kind, BackendKinds.LlamaServer, StringComparison.OrdinalIgnoreCase);
 
     [JsonIgnore]
-    public bool IsExternal => string.Equals(Kind, "external", StringComparison.OrdinalIgnoreCase);
+    public bool IsExternal => string.Equals(Kind, BackendKinds.External, StringComparison.OrdinalIgnoreCase);
 
     [JsonIgnore]
-    public bool IsProcess => string.Equals(Kind, "process", StringComparison.OrdinalIgnoreCase);
+    public bool IsProcess => string.Equals(Kind, BackendKinds.Process, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Andere Arten als external gelten immer als konfiguriert; external erst, wenn ein Wert vom Standard abweicht.</summary>
     [JsonIgnore]
@@ -138,16 +138,16 @@ public sealed class BackendConfig
             {
                 yield return "backend.startupTimeoutSeconds muss >= 1 sein";
             }
-            var arguments_hosts = ArgumentValues("--host");
-            var arguments_ports = ArgumentValues("--port");
-            foreach (var (option, values) in new[] { ("--host", arguments_hosts), ("--port", arguments_ports) })
+            var hosts = ArgumentValues("--host");
+            var ports = ArgumentValues("--port");
+            foreach (var (option, values) in new[] { ("--host", hosts), ("--port", ports) })
             {
                 if (values.Count > 1)
                 {
                     yield return "backend.args: " + option + " mehrfach angegeben; nur einmal verwenden";
                 }
             }
-            foreach (var value in arguments_ports)
+            foreach (var value in ports)
             {
                 if (!int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out var portArg) || portArg is < 1 or > 65535)
                 {
@@ -162,11 +162,11 @@ public sealed class BackendConfig
             {
                 yield return "backend.baseUrl muss auf 127.0.0.1 bzw. localhost zeigen (Backend nur lokal erreichbar), nicht auf " + backendUri.Host;
             }
-            if (arguments_hosts.Count == 0)
+            if (hosts.Count == 0)
             {
                 yield return "backend.args: --host fehlt (z. B. --host 127.0.0.1); ohne bindet etwa vLLM an alle Adressen";
             }
-            foreach (var host in arguments_hosts.Where(h => !IsLoopback(h)).Distinct(StringComparer.Ordinal))
+            foreach (var host in hosts.Where(h => !IsLoopback(h)).Distinct(StringComparer.Ordinal))
             {
                 yield return host.Length == 0
                     ? "backend.args: --host ohne Wert (z. B. --host 127.0.0.1)"

@@ -15,15 +15,15 @@ public static class HardwareProbe
     /// <summary>Bestandsangabe zu Rechenknoten und Grafikprozessoren.</summary>
     public static HardwareInfo Describe(IReadOnlyList<GpuInfo> gpus)
     {
-        long? freeMiB = null;
-        var freeBytes = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
-        if (freeBytes > 0)
-            freeMiB = freeBytes / (1024 * 1024);
+        long? memoryMiB = null;
+        var availableBytes = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+        if (availableBytes > 0)
+            memoryMiB = availableBytes / (1024 * 1024);
         return new HardwareInfo(
             $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})",
             Environment.MachineName,
             Environment.ProcessorCount,
-            freeMiB,
+            memoryMiB,
             gpus);
     }
 

@@ -49,7 +49,7 @@ public sealed class AgentRuntimeState
     public IReadOnlyList<GpuInfo> Gpus { get { lock (_gate) return _gpus; } }
     public double? TokensPerSecond { get { lock (_gate) return _tokensPerSecond; } }
     public PauseInfo? UserPause { get; private set; }
-    public string? UserPauseText => UserPause?.Reason;
+    public string? UserPauseReason => UserPause?.Reason;
     public string? ForeignProcess { get; private set; }
     public bool Connected { get; private set; }
     public DateTimeOffset? ConnectedSince { get; private set; }

@@ -80,7 +80,7 @@ public static class StatusFile
             Desired: runtime.Desired,
             State: effective.Reported,
             PauseReason: effective.PauseReason,
-            UserPauseReason: runtime.UserPauseText,
+            UserPauseReason: runtime.UserPauseReason,
             ForeignGpuProcess: runtime.ForeignProcess,
             AcceptsRequests: effective.AcceptsRequests,
             Backend: runtime.Local.Backend.ToString().ToLowerInvariant(),

@@ -107,7 +107,7 @@ public sealed class ConditionMonitor : BackgroundService
                     // Hochlast zählt nur, wenn das Backend läuft und der Agent
                     // zuletzt keine Anfrage bearbeitet hat.
                     var agentIdle = _runtime.Local.Backend == BackendHealth.Up
-                        && _slots.IsIdle(GpuGuard.AgentIdleBefore);
+                        && _slots.IsIdle(GpuGuard.AgentIdleAfter);
                     _guard.Update(new GpuSample(processes, ownPids, gpus, agentIdle), settings);
                     _runtime.SetForeignGpu(
                         _guard.IsBlocked,

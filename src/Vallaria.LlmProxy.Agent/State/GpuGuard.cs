@@ -31,7 +31,7 @@ public sealed class GpuGuard(TimeProvider timeProvider)
     public static readonly TimeSpan ForeignLoadFor = TimeSpan.FromSeconds(20);
 
     /// <summary>Zeitfenster ohne Agent-Anfrage, ab dem der Agent als untätig gilt.</summary>
-    public static readonly TimeSpan AgentIdleBefore = TimeSpan.FromSeconds(15);
+    public static readonly TimeSpan AgentIdleAfter = TimeSpan.FromSeconds(15);
 
     public bool IsBlocked { get; private set; }
 
