@@ -4,9 +4,9 @@ namespace Vallaria.LlmProxy.Agent;
 
 /// <summary>
 /// Allows tests to substitute (e.g. a fake upstream) the backend handler that would
-/// normally be an outbound-HTTPS <see cref="System.Net.Http.SocketsHttpHandler"/>.
+/// normally be a <see cref="SocketsHttpHandler"/> to the local backend.
 /// </summary>
-public sealed record BackendHandlerFactory(Func<System.Net.Http.HttpMessageHandler> Create);
+public sealed record BackendHandlerFactory(Func<HttpMessageHandler> Create);
 
 /// <summary>
 /// Entry point: hands the command line and the console streams to the CLI.

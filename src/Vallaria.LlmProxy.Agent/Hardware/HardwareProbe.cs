@@ -56,7 +56,7 @@ public sealed class NvidiaSmi(IProcessRunner runner, ILogger<NvidiaSmi> logger, 
     /// unter <c>Program Files</c> geprüft; unter Linux reicht der <c>PATH</c>-Start, den der nackte Name erzwingt.
     /// </summary>
     public static string? FindExecutable()
-        => FindExecutable(OperatingSystem.IsWindows(), Environment.SystemDirectory, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), System.IO.File.Exists);
+        => FindExecutable(OperatingSystem.IsWindows(), Environment.SystemDirectory, Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), File.Exists);
 
     /// <summary>
     /// Testbare Form: Plattform, Verzeichnisse und Dateiprüfung kommen vom Aufrufer.

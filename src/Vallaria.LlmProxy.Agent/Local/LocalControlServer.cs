@@ -134,7 +134,7 @@ public sealed class LocalControlServer(LocalControlHandler handler, AgentRuntime
    /// das ausführende Konto erhält vollen Zugriff und bleibt Eigentümer.
    /// </summary>
    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-   internal static System.IO.Pipes.PipeSecurity CreateSecurity()
+   internal static PipeSecurity CreateSecurity()
    {
       var security = new PipeSecurity();
       security.SetOwner(System.Security.Principal.WindowsIdentity.GetCurrent().User!);

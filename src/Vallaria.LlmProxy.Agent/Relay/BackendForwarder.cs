@@ -139,7 +139,7 @@ public sealed class BackendForwarder(BackendHttp http, IBackend backend)
         HttpResponseMessage response, IForwardContext context, bool forwardUsageChunk,
         Stopwatch watch, CancellationToken ct)
     {
-        Vallaria.LlmProxy.Contracts.Messages.UsageInfo? usageInfo = null;
+        UsageInfo? usageInfo = null;
         await using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var baseReader = new StreamReader(stream, Encoding.UTF8);
         var reader = new SseEventReader(baseReader);

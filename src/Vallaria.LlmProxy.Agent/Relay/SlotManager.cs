@@ -10,7 +10,7 @@ public sealed class SlotManager
 {
     private readonly Dictionary<string, (ModelConfig Config, SemaphoreSlim Slots)> _models;
 
-    private readonly System.Threading.Lock _gate = new();
+    private readonly Lock _gate = new();
 
     private readonly TimeProvider _time;
 
@@ -97,7 +97,7 @@ public sealed class SlotManager
         return entry.Config.Slots - entry.Slots.CurrentCount;
     }
 
-    public int TotalBusy => System.Threading.Volatile.Read(in _busy);
+    public int TotalBusy => Volatile.Read(in _busy);
 
     public long Acquisitions => Interlocked.Read(in _acquisitions);
 

@@ -193,15 +193,15 @@ public static class WindowsAcl
     /// <summary>Läuft der Prozess mit Administratorrechten?</summary>
     public static bool IsElevated()
     {
-        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
-        return new System.Security.Principal.WindowsPrincipal(identity)
-            .IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        using var identity = WindowsIdentity.GetCurrent();
+        return new WindowsPrincipal(identity)
+            .IsInRole(WindowsBuiltInRole.Administrator);
     }
 
     /// <summary>Die SID des Kontos, unter dem der Prozess läuft – null, wo keine bekannt ist.</summary>
     public static string? CurrentUserSid()
     {
-        using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+        using var identity = WindowsIdentity.GetCurrent();
         return identity.User?.Value;
     }
 
