@@ -25,8 +25,8 @@ public sealed record EffectiveState(
 
 /// <summary>
 /// Reine Berechnungstabelle aus Wunschzustand, lokaler Backend-Gesundheit,
-/// Switch- und Pausebedingungen zu (reportedState, rejectKind, Deadline).
-/// Rein zustandsberechnend (KISS): keine Uhr, kein I/O; alle Zeitpunkte kommen
+/// Switch- und Pausebedingungen zu (Reported, Reject, AbortRunningAt).
+/// Rein zustandsberechnend: keine Uhr, kein I/O; alle Zeitpunkte kommen
 /// aus den Eingaben.
 /// </summary>
 public static class AgentStateEvaluator
