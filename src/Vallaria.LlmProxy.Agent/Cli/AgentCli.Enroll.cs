@@ -112,7 +112,7 @@ public static partial class AgentCli
 
         using var http = new HttpClient { Timeout = EnrollRequestTimeout };
         var clock = Stopwatch.StartNew();
-        var pause = TimeSpan.FromSeconds(1);
+        var backoff = TimeSpan.FromSeconds(1);
         Guid agentId;
         while (true)
         {
@@ -163,10 +163,10 @@ public static partial class AgentCli
                 await error.WriteLineAsync($"Registrierung vorübergehend gescheitert – {problem}. Das Token ist vermutlich noch gültig; später erneut versuchen.");
                 return EnrollTransientFailure;
             }
-            var delay = pause < remaining ? pause : remaining;
+            var delay = backoff < remaining ? backoff : remaining;
             await error.WriteLineAsync($"{problem} – neuer Versuch in {delay.TotalSeconds:F0} s.");
             await Task.Delay(delay);
-            pause *= 2;
+            backoff *= 2;
         }
 
         config.AgentId = agentId;
