@@ -136,8 +136,9 @@ public sealed class LocalControlServer(LocalControlHandler handler, AgentRuntime
    [System.Runtime.Versioning.SupportedOSPlatform("windows")]
    internal static PipeSecurity CreateSecurity()
    {
+      using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
       var security = new PipeSecurity();
-      security.SetOwner(System.Security.Principal.WindowsIdentity.GetCurrent().User!);
+      security.SetOwner(identity.User!);
       // Zuerst das Verweigern: Ein Aufruf über die Netzwerk-Sitzung — etwa aus einem Remote-Skript — gehört nicht zum angemeldeten Benutzer.
       security.AddAccessRule(new PipeAccessRule(
          new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.NetworkSid, null),
@@ -154,7 +155,7 @@ public sealed class LocalControlServer(LocalControlHandler handler, AgentRuntime
          PipeAccessRights.ReadWrite | PipeAccessRights.Synchronize,
          System.Security.AccessControl.AccessControlType.Allow));
       security.AddAccessRule(new PipeAccessRule(
-         System.Security.Principal.WindowsIdentity.GetCurrent().User!,
+         identity.User!,
          PipeAccessRights.FullControl,
          System.Security.AccessControl.AccessControlType.Allow));
       return security;

@@ -104,9 +104,10 @@ public sealed class ModelSwitcher : IBackend, IModelReport
                 return _activeBackend.OwnProcessIds;
             }
 
-            var combined = new int[_activeBackend.OwnProcessIds.Count + retired.Length];
+            var active = _activeBackend.OwnProcessIds;
+            var combined = new int[active.Count + retired.Length];
             var index = 0;
-            foreach (var pid in _activeBackend.OwnProcessIds)
+            foreach (var pid in active)
             {
                 combined[index++] = pid;
             }
